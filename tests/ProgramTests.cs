@@ -13,9 +13,7 @@ namespace ZOCF.Tests
         {
             byte[] rom = new byte[0x60000];
             rom[314] = gameByte;
-            rom[0x59332 + 5 * 4] = 0x80;
-            rom[0x59332 + 5 * 4 + 1] = 0x34;
-            rom[0x59332 + 5 * 4 + 2] = 0x52;
+            new byte[] { 0x80, 0x34, 0x52 }.CopyTo(rom, 0x59332 + 5 * 4);
             new byte[] { 0x5B, 0x11, 0x22, 0x33 }.CopyTo(rom, 0x59234 + 2 * 4);
             return rom;
         }
