@@ -66,7 +66,16 @@ namespace ZOCF
                 Console.Write("Chest ID: ");
                 // Input is parsed as hexadecimal; the high byte selects the item and the low byte
                 // its level.
-                int chestID = Convert.ToInt32(Console.ReadLine(), 16);
+                int chestID;
+                try
+                {
+                    chestID = Convert.ToInt32(Console.ReadLine(), 16);
+                }
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+                {
+                    Console.WriteLine("Not a hex chest ID.");
+                    continue;
+                }
                 if ((chestID >> 8) >= 32)
                 {
                     Console.WriteLine("Warning: Not a weapon chest.");

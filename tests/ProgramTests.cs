@@ -41,7 +41,8 @@ namespace ZOCF.Tests
         [Fact]
         public void LookupFollowsPointerAndDecodesEntryThenWarnsOnNonWeapon()
         {
-            string output = Run(Save(Rom(0), "my rom.gbc"), "0502\nn\n2000\nn\n");
+            string output = Run(Save(Rom(0), "my rom.gbc"), "zz\n\n0502\nn\n2000\nn\n");
+            Assert.StartsWith("Chest ID: Not a hex chest ID.\nChest ID: Not a hex chest ID.\nChest ID: ===", output);
             Assert.Contains("Weapon: \t05\n", output);
             Assert.Contains("Chest Location: 0x5923C", output);
             Assert.Contains("Byte 0x5B\n-Effect: \t5\n-Useless:\t3\n-Useless:\t8", output);
