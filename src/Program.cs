@@ -13,7 +13,7 @@ namespace ZOCF
         {
             Console.Title = "Zelda Oracles Chest Reader and Fixer";
             byte[] file = null;
-            string romptah = "";
+            string romPath = "";
 
             string line = "";
             if (args != null)
@@ -28,13 +28,13 @@ namespace ZOCF
             if (line != "") line = line.Substring(0, line.Length - 1);
             if (line == "")
             {
-                string[] filez = Directory.GetFiles(Application.StartupPath);
-                foreach (string item2 in filez)
+                string[] files = Directory.GetFiles(Application.StartupPath);
+                foreach (string filePath in files)
                 {
-                    if (item2.EndsWith(".gbc") || item2.EndsWith(".bin"))
+                    if (filePath.EndsWith(".gbc") || filePath.EndsWith(".bin"))
                     {
-                        BinaryReader rb = new BinaryReader(File.OpenRead(item2));
-                        romptah = item2;
+                        BinaryReader rb = new BinaryReader(File.OpenRead(filePath));
+                        romPath = filePath;
                         file = rb.ReadBytes((int)rb.BaseStream.Length);
                         rb.Close();
                         break;
@@ -50,7 +50,7 @@ namespace ZOCF
             else
             {
                 BinaryReader rb = new BinaryReader(File.OpenRead(line));
-                romptah = line;
+                romPath = line;
                 file = rb.ReadBytes((int)rb.BaseStream.Length);
                 rb.Close();
             }
@@ -115,7 +115,7 @@ namespace ZOCF
                 if (Console.ReadLine().ToLower() == "y")
                 {
                     gb.WriteByte(loc, 0x38);
-                    BinaryWriter bw = new BinaryWriter(File.Open(romptah, FileMode.Open));
+                    BinaryWriter bw = new BinaryWriter(File.Open(romPath, FileMode.Open));
                     // The patched byte reaches the saved image only if the GBFile edits show up in
                     // this array; the whole array is written back over the original file.
                     bw.Write(file);
@@ -135,15 +135,15 @@ namespace ZOCF
         public static int getChestDataLocation(int chestID)
         {
             int loc = (game == 0 ? 0x59332 : 0x55129);// Location reference for weapon tables
-            byte subloop = (byte)((chestID) >> 8);
+            byte index = (byte)((chestID) >> 8);
 
             while (true)
             {
                 // Entries are four bytes, so the index is scaled by four; being a byte, this wraps
                 // for indexes of 64 and above.
-                subloop *= 2;
-                subloop *= 2;
-                byte yetanotherjunk1 = subloop;
+                index *= 2;
+                index *= 2;
+                byte yetanotherjunk1 = index;
                 loc += yetanotherjunk1;
                 // Bit 7 set marks an entry as a pointer to a sub-table, not a final data entry;
                 // the lookup follows pointers until it reaches an entry with bit 7 clear.
@@ -155,7 +155,7 @@ namespace ZOCF
                 // 0x58000 + 0x34 + 0x12*0x100 = 0x59234.
                 loc = 0x58000 + (gb.ReadByte(loc++)) + (gb.ReadByte(loc) - 0x40) * 0x100;
                 // After the first level, the low byte of the chest ID indexes the sub-table.
-                subloop = (byte)((chestID) & 0xFF);
+                index = (byte)((chestID) & 0xFF);
             }
             return loc;
         }
