@@ -89,7 +89,7 @@ namespace ZOCF
                 Console.WriteLine("");
                 byte b = gb.ReadByte(loc);
                 Console.WriteLine("Byte 0x" + hex(b));
-                Console.WriteLine("-Effect: \t" + (((b >> 4) & 7)));
+                Console.WriteLine("-Effect: \t" + ((b >> 4) & 7));
                 Console.WriteLine("-Useless:\t" + (b & 7));
                 Console.WriteLine("-Useless:\t" + (b & 8));
 
@@ -135,27 +135,24 @@ namespace ZOCF
         public static int getChestDataLocation(int chestID)
         {
             int loc = (game == 0 ? 0x59332 : 0x55129);// Location reference for weapon tables
-            byte index = (byte)((chestID) >> 8);
+            byte index = (byte)(chestID >> 8);
 
             while (true)
             {
                 // Entries are four bytes, so the index is scaled by four; being a byte, this wraps
                 // for indexes of 64 and above.
-                index *= 2;
-                index *= 2;
-                byte yetanotherjunk1 = index;
-                loc += yetanotherjunk1;
+                index *= 4;
+                loc += index;
                 // Bit 7 set marks an entry as a pointer to a sub-table, not a final data entry;
                 // the lookup follows pointers until it reaches an entry with bit 7 clear.
-                byte yetanotherjunk2 = (byte)((gb.ReadByte(loc) & 0x80));
-                if (yetanotherjunk2 == 0) break;
+                if ((gb.ReadByte(loc) & 0x80) == 0) break;
                 loc++;
                 // A pointer entry is a little-endian 16-bit address in the 0x4000-0x7FFF window,
                 // mapped into the file region starting at 0x58000; e.g. bytes 0x34 0x52 give
                 // 0x58000 + 0x34 + 0x12*0x100 = 0x59234.
-                loc = 0x58000 + (gb.ReadByte(loc++)) + (gb.ReadByte(loc) - 0x40) * 0x100;
+                loc = 0x58000 + gb.ReadByte(loc++) + (gb.ReadByte(loc) - 0x40) * 0x100;
                 // After the first level, the low byte of the chest ID indexes the sub-table.
-                index = (byte)((chestID) & 0xFF);
+                index = (byte)(chestID & 0xFF);
             }
             return loc;
         }
